@@ -1,0 +1,8 @@
+namespace GALMEDOR.Misc
+{
+    public enum Algorithm
+    {
+        MD5 = 0,
+        SHA256 = 1
+    }
+}
