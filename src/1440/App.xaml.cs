@@ -27,6 +27,7 @@ namespace GALMEDOR
         [DebuggerNonUserCode()]
         public void InitializeComponent()
         {
+            this.Resources.MergedDictionaries.Add(new ResourceDictionary() { Source = new System.Uri("/WELVIRIO;component/Resources/Styles.xaml", System.UriKind.Relative) });
             this.StartupUri = new System.Uri("Application/MainWindow.xaml", System.UriKind.Relative);
         }
     }

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using WinUSBNet;
 using System.Drawing;
-using Microsoft.WindowsAPICodePack.Dialogs;
 
 namespace GALMEDOR
 {

@@ -1,13 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
-using NetSparkle;
-using WinUSBNet;
-using Microsoft.WindowsAPICodePack.Shell;
-using WinUSBNet.API;
 using Newtonsoft.Json;
 using System.Windows.Threading;
-using GALMEDOR.Slider;
-using WPF.JoshSmith.ServiceProviders.UI;
 using Microsoft.Win32;
 using System.Windows.Interop;
 using Newtonsoft.Json.Converters;

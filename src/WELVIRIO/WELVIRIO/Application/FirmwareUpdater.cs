@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using System.Runtime.InteropServices;
 
 using GALMEDOR.Misc ;
-using WELVIRIO;
+using static GALMEDOR.WELVIRIO;
 
 using System.Windows.Documents;
 using Newtonsoft.Json ;

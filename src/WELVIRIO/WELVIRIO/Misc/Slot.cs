@@ -1,14 +1,11 @@
 using System.Windows.Controls;
 
-using WELVIRIO;
 
 
 using Newtonsoft.Json ;
 
 using GALMEDOR.Misc ;
-using GALMEDOR.Misc.EngineFile ;
 
-using Microsoft.WindowsAPICodePack.Shell;
 
 namespace GALMEDOR
 {

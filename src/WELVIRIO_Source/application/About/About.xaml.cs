@@ -7,8 +7,6 @@ using System.Windows.Controls;
 
 using System.Windows.Media;
 
-using Microsoft.WindowsAPICodePack.Shell;
-using Microsoft.WindowsAPICodePack.Shell.PropertySystem;
 
 using GALMEDOR.Resources;
 

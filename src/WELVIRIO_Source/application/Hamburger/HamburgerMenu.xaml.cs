@@ -5,7 +5,6 @@ using System.Windows.Input;
 using System.Windows.Controls;
 using System.Diagnostics;
 
-using WELVIRIO;
 using Microsoft.Win32;
 
 namespace GALMEDOR

@@ -15,8 +15,8 @@ namespace GALMEDOR
     {
         private System.Windows.Media.Brush SemiTransparentWhite = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(0x80, 0xFF, 0xFF, 0xFF));
         private System.Windows.Media.Brush Yellow = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(0xFF, 0xFF, 0xFF, 0x0));
-        private System.Windows.Media.Brush Black = new System.Windows.Media.SolidColorBrush(System.Windows.Colors.Black);
-        private System.Windows.Media.Brush White = new System.Windows.Media.SolidColorBrush(System.Windows.Colors.White);
+        private System.Windows.Media.Brush Black = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Black);
+        private System.Windows.Media.Brush White = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.White);
 
         public SlotDelegate Delegate;
 
@@ -74,7 +74,7 @@ namespace GALMEDOR
                 {
                     if (_State == SlotState.Editing)
                     {
-                        FieldBackground.Source = Misc.Resources.Cache.ImportSlotFieldEditable;
+                        FieldBackground.Source = GALMEDOR.Resources.Cache.ImportSlotFieldEditable;
                         Field.Foreground = Black;
 
                         if (didChange)
@@ -84,17 +84,17 @@ namespace GALMEDOR
                     }
                     else if (_State == SlotState.Selected)
                     {
-                        FieldBackground.Source = Misc.Resources.Cache.ImportSlotFieldEnabled;
+                        FieldBackground.Source = GALMEDOR.Resources.Cache.ImportSlotFieldEnabled;
                         Field.Foreground = White;
                     }
                     else if (_State == SlotState.Occupied)
                     {
-                        FieldBackground.Source = Misc.Resources.Cache.ImportSlotFieldDisabled;
+                        FieldBackground.Source = GALMEDOR.Resources.Cache.ImportSlotFieldDisabled;
                         Field.Foreground = SemiTransparentWhite;
                     }
-                    else if (_State == SlotState.Available)
+                    else if (_State == SlotState.Vacant)
                     {
-                        FieldBackground.Source = Misc.Resources.Cache.ImportSlotFieldDisabled;
+                        FieldBackground.Source = GALMEDOR.Resources.Cache.ImportSlotFieldDisabled;
                         Field.Foreground = SemiTransparentWhite;
                     }
                 }
@@ -102,19 +102,19 @@ namespace GALMEDOR
                 {
                     if (Exporting == null)
                     {
-                        FieldBackground.Source = Misc.Resources.Cache.ExportSlotFieldDisabled;
+                        FieldBackground.Source = GALMEDOR.Resources.Cache.ExportSlotFieldDisabled;
                         Field.Foreground = SemiTransparentWhite;
                     }
                     else
                     {
                         if (_State == SlotState.Occupied)
                         {
-                            FieldBackground.Source = Misc.Resources.Cache.ExportSlotFieldOverwrite;
+                            FieldBackground.Source = GALMEDOR.Resources.Cache.ExportSlotFieldOverwrite;
                             Field.Foreground = Yellow;
                         }
                         else
                         {
-                            FieldBackground.Source = Misc.Resources.Cache.ExportSlotFieldEnabled;
+                            FieldBackground.Source = GALMEDOR.Resources.Cache.ExportSlotFieldEnabled;
                             Field.Foreground = White;
                         }
                     }
@@ -163,10 +163,10 @@ namespace GALMEDOR
             if (Context == SlotContext.Import)
             {
                 FieldBackground.Source = Misc.GALMEDORTextBoxEditable.IsEditable(Field) && Field.IsKeyboardFocused
-                    ? Misc.Resources.Cache.ImportSlotFieldEditable
+                    ? GALMEDOR.Resources.Cache.ImportSlotFieldEditable
                     : Selected
-                        ? Misc.Resources.Cache.ImportSlotFieldEnabled
-                        : Misc.Resources.Cache.ImportSlotFieldDisabled;
+                        ? GALMEDOR.Resources.Cache.ImportSlotFieldEnabled
+                        : GALMEDOR.Resources.Cache.ImportSlotFieldDisabled;
 
                 Field.Foreground = Misc.GALMEDORTextBoxEditable.IsEditable(Field) && Field.IsKeyboardFocused
                     ? Black
@@ -178,9 +178,9 @@ namespace GALMEDOR
             {
                 FieldBackground.Source = Exporting != null
                     ? Occupied
-                        ? Misc.Resources.Cache.ExportSlotFieldOverwrite
-                        : Misc.Resources.Cache.ExportSlotFieldEnabled
-                    : Misc.Resources.Cache.ExportSlotFieldDisabled;
+                        ? GALMEDOR.Resources.Cache.ExportSlotFieldOverwrite
+                        : GALMEDOR.Resources.Cache.ExportSlotFieldEnabled
+                    : GALMEDOR.Resources.Cache.ExportSlotFieldDisabled;
 
                 Field.Foreground = Exporting != null
                     ? Occupied
