@@ -1,0 +1,35 @@
+// Stand-in for WinUSBNet's device notifier: raises Removal, then Arrival, whenever the simulated looper restarts
+// (into its bootloader or back into its main program), on the thread that created the notifier, through that
+// thread's SynchronizationContext, as the real one raises them from the window's message loop.
+using System;
+using System.Threading;
+
+namespace MadWizard.WinUSBNet
+{
+    public class USBEvent : EventArgs
+    {
+    }
+
+    public delegate void USBEventHandler(object sender, USBEvent e);
+
+    public class USBNotifier
+    {
+        private readonly SynchronizationContext Context;
+
+        public event USBEventHandler Arrival;
+        public event USBEventHandler Removal;
+
+        public USBNotifier(IntPtr windowHandle, string guid)
+        {
+            Context = SynchronizationContext.Current ?? new SynchronizationContext();
+
+            Looper1440.Listen(this);
+        }
+
+        internal void Restarted()
+        {
+            Context.Post(state => { USBEventHandler removal = Removal; if (removal != null) removal(this, new USBEvent()); }, null);
+            Context.Post(state => { USBEventHandler arrival = Arrival; if (arrival != null) arrival(this, new USBEvent()); }, null);
+        }
+    }
+}
