@@ -182,7 +182,10 @@ namespace MadWizard.WinUSBNet
 
                     if (Outbound.Length == OutboundSize)
                     {
-                        Loops[ExportAddress] = Outbound.ToArray();
+                        byte[] loop = Outbound.ToArray();
+
+                        Array.Resize(ref loop, loop.Length / SAMPLEBYTES * SAMPLEBYTES);
+                        Loops[ExportAddress] = loop;
                         Outbound = null;
                         ExportAddress = -1;
                         Autoincrement++;
