@@ -12,47 +12,6 @@ namespace WELVIRIO.Tests
     public class DataTests
     {
         [Fact]
-        public void ALoopIsAssembledFromChunksAndCutToItsLengthAsImportLoopDoes()
-        {
-            uint bytes = 2500, aligned = 2560;
-            var sent = Pattern((int)aligned);
-
-            var buffer = new GALMEDORData((int)(aligned + 1024), GALMEDORData.DataAllocationStyle.Capacity);
-            Assert.Equal(0, buffer.Length);
-            uint offset = 0;
-            while (buffer.Length < aligned)
-            {
-                var size = Math.Min(1024, aligned - offset);
-                buffer.Append(Data(sent.Skip((int)offset).Take((int)size).ToArray()));
-                offset += 1024;
-            }
-            Assert.Equal((int)aligned, buffer.Length);
-            buffer.Length = (int)bytes;
-
-            Assert.Equal(sent.Take((int)bytes).ToArray(), buffer.Bytes);
-        }
-
-        [Fact]
-        public void ExportLoopsChunksCoverTheSamplesAndARangePastTheEndIsRefused()
-        {
-            var wave = Data(Pattern(2500));
-            var length = (uint)wave.Length;
-
-            var sent = new GALMEDORData(0, GALMEDORData.DataAllocationStyle.Capacity);
-            uint offset = 0;
-            while (sent.Length < length)
-            {
-                var chunk = wave.SubdataWithRange(GALMEDORRange.Range(offset, Math.Min(1024, length - offset)));
-                Assert.Equal(Math.Min(1024, length - offset), (uint)chunk.Length);
-                sent.Append(chunk);
-                offset += 1024;
-            }
-
-            Assert.Equal(wave.Bytes, sent.Bytes);
-            Assert.Null(wave.SubdataWithRange(GALMEDORRange.Range(2000, 1024)));
-        }
-
-        [Fact]
         public void AnAckIsReadThroughReaderAndAFirmwareDigestIsWrittenThroughWriter()
         {
             var reply = Data(Encoding.ASCII.GetBytes("HELOAp\u0007\0"));

@@ -34,7 +34,7 @@ namespace WELVIRIO.Tests
             Assert.Equal(pcm.Bytes, GALMEDORDataWave.Lpcm(wave).Bytes);
         }
 
-        static GALMEDORData Riff(string form, params (string id, byte[] body)[] chunks)
+        internal static GALMEDORData Riff(string form, params (string id, byte[] body)[] chunks)
         {
             var stream = new MemoryStream();
             var writer = new BinaryWriter(stream);
