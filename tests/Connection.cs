@@ -20,6 +20,9 @@ namespace WELVIRIO.Tests
         public static readonly BlockingCollection<GALMEDORStage> Stages = new BlockingCollection<GALMEDORStage>();
         public static readonly BlockingCollection<Dictionary<string, object>> Statuses = new BlockingCollection<Dictionary<string, object>>();
 
+        // The main thread that WELVIRIO sends and posts to.
+        public static MainThread Main;
+
         // Joined once the type is initialised: the main thread's callbacks read the fields above.
         static readonly Lazy<GALMEDOR.WELVIRIO> Joined = new Lazy<GALMEDOR.WELVIRIO>(Join);
 
@@ -30,6 +33,7 @@ namespace WELVIRIO.Tests
             var looper = GALMEDOR.WELVIRIO.Looper;
             var type = typeof(GALMEDOR.WELVIRIO);
             var context = new MainThread();
+            Main = context;
 
             type.GetField("MainThreadContext", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, context);
             type.GetField("Delegate", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(looper, new WELVIRIODelegate(
@@ -82,10 +86,13 @@ namespace WELVIRIO.Tests
 
         // The window's dispatcher, as WELVIRIO uses it: one thread that runs what is posted or sent to it in order,
         // and what it sends to itself at once.
-        class MainThread : SynchronizationContext
+        internal class MainThread : SynchronizationContext
         {
             readonly BlockingCollection<Action> Queue = new BlockingCollection<Action>();
             readonly Thread Thread;
+
+            // What is posted or sent to it and not yet begun.
+            public int Pending { get { return Queue.Count; } }
 
             public MainThread()
             {

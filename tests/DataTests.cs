@@ -35,6 +35,16 @@ namespace WELVIRIO.Tests
         }
 
         [Fact]
+        public void BytesCutOffByLengthComeBackAsZeros()
+        {
+            var data = Data(Pattern(8));
+            data.Length = 2;
+            data.Length = 16;
+
+            Assert.Equal(Pattern(2).Concat(new byte[14]), data.Bytes);
+        }
+
+        [Fact]
         public void AFileIsWrittenAndReadBackByPathAndByFileAddress()
         {
             var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using GALMEDOR;
 using GALMEDOR.Misc;
@@ -84,11 +85,44 @@ namespace WELVIRIO.Tests
 
             var waves = new Dictionary<byte, GALMEDORData>();
             var done = new TaskCompletionSource<byte>();
-            Assert.True(Looper.ImportLoops(new List<byte> { 8, 9 }, (accumulated, number) => { }, (wave, number) => waves[number] = wave, done.SetResult));
+            Assert.True(Looper.ImportLoops(new List<byte> { 8, 12, 9 }, (accumulated, number) => { }, (wave, number) => waves[number] = wave, done.SetResult));
 
             Assert.Equal(2, Connection.Wait(done));
+            Assert.Null(waves[12]);
             Assert.Equal(First, GALMEDORDataWave.Lpcm(waves[8]).Bytes);
             Assert.Equal(Second, GALMEDORDataWave.Lpcm(waves[9]).Bytes);
+        }
+
+        [Fact]
+        public void AStatusPollDoesNotWaitOnTheMainThreadWhileItHoldsTheLooper()
+        {
+            // The main thread waits, with nothing queued behind it, until the poll has sent or posted to it.
+            var looper = Looper;
+            var waiting = new ManualResetEventSlim();
+            var gate = new ManualResetEventSlim();
+            var stage = new TaskCompletionSource<GALMEDORStage>();
+            Connection.Main.Post(state => { waiting.Set(); gate.Wait(); stage.SetResult(looper.Stage); }, null);
+            Assert.True(waiting.Wait(TimeSpan.FromSeconds(60)));
+
+            GALMEDOR.WELVIRIO.Refresh();
+            Assert.True(SpinWait.SpinUntil(() => Connection.Main.Pending > 0, TimeSpan.FromSeconds(60)));
+            gate.Set();
+
+            Assert.Equal(GALMEDORStage.Main1440, Connection.Wait(stage));
+        }
+
+        [Fact]
+        public void AStatusThatIsMissingOrWhoseLoopsMovedIsNoFault()
+        {
+            var unplugged = (GALMEDOR.WELVIRIO)Activator.CreateInstance(typeof(GALMEDOR.WELVIRIO), true);
+            Assert.Equal(0u, unplugged.Remaining());
+
+            var meta = new Meta1440 { Remaining = 1000, Version = "1.00" };
+            Func<int, Dictionary<string, object>> status = number => new Dictionary<string, object> {
+                { "meta", meta }, { "loops", new Dictionary<int, object> { { number, new Loop1440 { Samples = 1000, Tempo = 120, Channel = 3 } } } } };
+            var changed = typeof(GALMEDOR.WELVIRIO).GetMethod("StatusChanged", BindingFlags.NonPublic | BindingFlags.Static);
+            Assert.False((bool)changed.Invoke(null, new object[] { status(1), status(1) }));
+            Assert.True((bool)changed.Invoke(null, new object[] { status(1), status(2) }));
         }
 
         [Fact]

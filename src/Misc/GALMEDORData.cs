@@ -43,6 +43,7 @@ namespace GALMEDOR.Misc
 
                 if (value > Core.Length)
                 {
+                    Array.Clear(Core, Count, Core.Length - Count);
                     Array.Resize(ref Core, value);
                 }
                 else if (value > Count)

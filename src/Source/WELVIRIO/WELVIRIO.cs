@@ -161,7 +161,7 @@ namespace GALMEDOR
                 foreach (KeyValuePair<Int32,Object> kvp in cloops)
                 {
                     Loop1440 cloop = (Loop1440)kvp.Value;
-                    Loop1440 lloop = (Loop1440)lloops[kvp.Key];
+                    Loop1440 lloop = lloops.ContainsKey(kvp.Key) ? (Loop1440)lloops[kvp.Key] : null;
                     if ((cloop == null && lloop != null) || (cloop != null && lloop == null) || (cloop != null && !cloop.Equals(lloop)))
                         return true;
                 }
@@ -229,7 +229,7 @@ namespace GALMEDOR
                             looper.Cache.Status = status;
                             changed = true;
 
-                            MainThreadContext.Send((state) =>
+                            MainThreadContext.Post((state) =>
                             {
                                 looper.Delegate.LooperInternalStateChanged(status);
 
@@ -262,7 +262,11 @@ namespace GALMEDOR
         public UInt32 Remaining()
         {
             lock ("WELVIRIO")
-                return ((Meta1440)Status(GALMEDORStatusDepth.Shallow)["meta"]).Remaining;
+            {
+                Dictionary<String,Object> status = Status(GALMEDORStatusDepth.Shallow);
+
+                return (status != null) ? ((Meta1440)status["meta"]).Remaining : 0;
+            }
         }
 
         public Boolean Remaining(RemainingSamplesCompletion completion)
@@ -461,19 +465,12 @@ namespace GALMEDOR
                         {
                             lock ("WELVIRIO")
                             {
-                                if ((looper.Device = USBDevice.GetSingleDevice(GUID)) != null)
+                                if ((looper.Device = USBDevice.GetSingleDevice(GUID)) != null && looper.Core())
                                 {
-                                    if (!looper.Core())
-                                    {
-                                        return;
-                                    }
                                     ACK1440 ack = looper.ControlRequest(HELLO);
 
-                                    if (ack == null)
-                                        return;
-                                    looper.Stage = ack.Stage;
-                                    if (looper.Stage != GALMEDORStage.Bootloader && looper.Stage != GALMEDORStage.Main1440)
-                                        return;
+                                    if (ack != null)
+                                        looper.Stage = ack.Stage;
                                     if (looper.Stage == GALMEDORStage.Bootloader)
                                     {
                                         Task.Factory.StartNew(() =>
@@ -481,7 +478,8 @@ namespace GALMEDOR
                                             GALMEDORFlash flash = looper.Flash;
                                         });
                                     }
-                                    looper.Delegate.LooperIsConnected(looper);
+                                    if (looper.Stage == GALMEDORStage.Bootloader || looper.Stage == GALMEDORStage.Main1440)
+                                        looper.Delegate.LooperIsConnected(looper);
                                 }
 
                                 WindowInteropHelper windowHelper;
@@ -571,7 +569,7 @@ namespace GALMEDOR
                                         meta.Remaining = reader.ReadUInt32();
                                         meta.Version = new String(reader.ReadChars(4));
                                         Cache.Version = meta.Version;
-                                        MainThreadContext.Send((context) => {
+                                        MainThreadContext.Post((context) => {
                                             Delegate.LooperVersionRefresh(meta.Version);
                                         }, null);
 
@@ -661,7 +659,7 @@ namespace GALMEDOR
                         Dictionary<Int32,Object> lpdict = Loops();
                         Loop1440 loop;
 
-                        if (lpdict != null && (loop = (Loop1440)lpdict[number]) != null)
+                        if (lpdict != null && lpdict.ContainsKey(number) && (loop = (Loop1440)lpdict[number]) != null)
                         {
                             ACK1440 ack = ControlRequest(IMPORTLOOP, unchecked((ushort)(loop.Address)), unchecked((ushort)(loop.Channel)));
 
@@ -741,7 +739,7 @@ namespace GALMEDOR
                                 {
                                     if (Cancel)
                                         return;
-                                    MainThreadContext.Send((state) =>
+                                    MainThreadContext.Post((state) =>
                                     {
                                         accumulated += bytes;
                                         progress(accumulated, nb);
@@ -895,7 +893,7 @@ namespace GALMEDOR
                                 {
                                     if (Cancel)
                                         return;
-                                    MainThreadContext.Send((state) =>
+                                    MainThreadContext.Post((state) =>
                                     {
                                         accumulated += bytes;
                                         progress(accumulated, number);
@@ -978,9 +976,9 @@ namespace GALMEDOR
                                 }
                             }
 
+                            Operation = GALMEDOROperation.Idle;
                             completion(erased);
                         }
-                        Operation = GALMEDOROperation.Idle;
                     });
                     return true;
                 }
@@ -1327,8 +1325,14 @@ namespace GALMEDOR
 
                                 if ((pipe = uinterfaces[0].OutPipe) != null)
                                 {
-                                    pipe.Write(data.Bytes, 0, data.Length);
-                                    return true;
+                                    try
+                                    {
+                                        pipe.Write(data.Bytes, 0, data.Length);
+                                        return true;
+                                    }
+                                    catch (Exception)
+                                    {
+                                    }
                                 }
                             }
                         }
