@@ -49,12 +49,12 @@ namespace GALMEDOR {
 			get { return _Percent; }
 			set {
 				this._Percent= Math.Min(1,value);
-				this.Bar.Width= this.Total.Width * value;
-				uint bytesSoFar= (uint)Math.Round((double)this.TotalBytes * value);
+				this.Bar.Width= this.Total.Width * this._Percent;
+				uint bytesSoFar= (uint)Math.Round((double)this.TotalBytes * this._Percent);
 				ProgressUnits currentUnits= bytesSoFar==0 ? this.TotalUnits : (bytesSoFar < 1000 ? ProgressUnits.Bytes : (bytesSoFar < 1000000 ? ProgressUnits.Kilobytes : ProgressUnits.Megabytes));
 				bytesSoFar= bytesSoFar >= 1000000 ? (uint)Math.Round((double)bytesSoFar/1000000) : (bytesSoFar >= 1000 ? (uint)Math.Round((double)bytesSoFar/1000) : bytesSoFar);
 				uint totalUnits= this.TotalUnits == ProgressUnits.Megabytes ? (uint)Math.Round((double)TotalBytes/1000000) : (this.TotalUnits == ProgressUnits.Kilobytes ? (uint)Math.Round((double)TotalBytes/1000) : TotalBytes);
-				this.Footer= string.Format("{0}{1} of {2}{3} – {4}%", bytesSoFar, this.Units[currentUnits], totalUnits, this.Units[this.TotalUnits], (uint)Math.Round(value*100));
+				this.Footer= string.Format("{0}{1} of {2}{3} – {4}%", bytesSoFar, this.Units[currentUnits], totalUnits, this.Units[this.TotalUnits], (uint)Math.Round(this._Percent*100));
 			}
 		}
 

@@ -132,10 +132,18 @@ namespace GALMEDOR
 
             list.MarkerStyle = TextMarkerStyle.Disc;
 
-            var xdoc = System.Xml.Linq.XDocument.Parse(update.Description);
-            var ul = xdoc.Element("ul");
+            System.Xml.Linq.XElement ul = null;
+            try
+            {
+                var xdoc = System.Xml.Linq.XDocument.Parse(update.Description);
+                ul = xdoc.Element("ul");
+            }
+            catch (Exception)
+            {
+            }
 
-            var lis = ul.Descendants();
+            // Notes that are no list of items are shown whole, as one item.
+            var lis = (ul != null) ? ul.Elements("li") : new[] { new System.Xml.Linq.XElement("li", update.Description) };
 
             foreach (var li in lis)
             {
@@ -214,7 +222,7 @@ namespace GALMEDOR
 
                     Show(update);
                 }
-                else
+                else if (info.Status == NetSparkleUpdater.Enums.UpdateStatus.UpdateNotAvailable)
                 {
                     String current = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
                     if (current == null)

@@ -337,7 +337,15 @@ namespace GALMEDOR
 		{
 			Task.Factory.StartNew(() =>
 			{
-				Refresh();
+				try
+				{
+					Refresh();
+				}
+				catch (Exception ex)
+				{
+					Console.WriteLine("EXCEPTION :: {0}", ex.Message);
+					Busy = false ;
+				}
         	});
 		}
 
