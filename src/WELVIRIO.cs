@@ -234,7 +234,7 @@ namespace GALMEDOR
                                 looper.Delegate.LooperInternalStateChanged(status);
 
                                 Double now = DateTime.Now.Ticks / (Double)TimeSpan.TicksPerSecond;
-                                Double interval = Math.Max((Double)STATUSFREQUENCY - (now - started), 1.0);
+                                Double interval = Math.Max(STATUSFREQUENCY - (now - started), MINIMUMSTATUSFREQUENCY);
 
                                 if (reschedule) GALMEDOR.Misc.GALMEDORTimer.Timer(interval, Timer, false);
                             }, null);
@@ -247,7 +247,7 @@ namespace GALMEDOR
                     MainThreadContext.Send((state) =>
                     {
                         Double now = DateTime.Now.Ticks / (Double)TimeSpan.TicksPerSecond;
-                        Double interval = Math.Max((Double)STATUSFREQUENCY - (now - started), 1.0);
+                        Double interval = Math.Max(STATUSFREQUENCY - (now - started), MINIMUMSTATUSFREQUENCY);
 
                         GALMEDOR.Misc.GALMEDORTimer.Timer(interval, Timer, false);
                     }, null);
@@ -500,7 +500,7 @@ namespace GALMEDOR
                                         if (MainThreadContext == null)
                                             MainThreadContext = SynchronizationContext.Current;
 
-                                        GALMEDOR.Misc.GALMEDORTimer.Timer(5.0, Timer, false);
+                                        GALMEDOR.Misc.GALMEDORTimer.Timer(STATUSFREQUENCY, Timer, false);
                                     }
                                 }
                             }
@@ -556,7 +556,7 @@ namespace GALMEDOR
 
                         if (status != null)
                         {
-                            GALMEDORData data = ControlRequest(BASICDEVICESTATUS, (Byte)42, 1, 0, Meta1440.Size);
+                            GALMEDORData data = ControlRequest(BASICDEVICESTATUS, 42, 1, 0, Meta1440.Size);
 
                             if (data != null)
                             {
@@ -598,7 +598,7 @@ namespace GALMEDOR
                                                     Byte code = group["code"];
                                                     Byte offset = group["offset"];
 
-                                                    data = ControlRequest(code, (Byte)42, 1, 0, unchecked((UInt16)(10 * Loop1440.Size)));
+                                                    data = ControlRequest(code, 42, 1, 0, unchecked((UInt16)(10 * Loop1440.Size)));
 
                                                     if (data != null)
                                                     {
@@ -661,17 +661,15 @@ namespace GALMEDOR
 
                         if (lpdict != null && lpdict.ContainsKey(number) && (loop = (Loop1440)lpdict[number]) != null)
                         {
-                            ACK1440 ack = ControlRequest(IMPORTLOOP, unchecked((ushort)(loop.Address)), unchecked((ushort)(loop.Channel)));
+                            ACK1440 ack = ControlRequest(IMPORTLOOP, loop.Address, loop.Channel);
 
                             if (ack != null && !ISNAK(ack))
                             {
-                                UInt32 config = 2;
-
                                 UInt32 lbytes = loop.AlignedBytes;
 
                                 GALMEDORData buffer;
 
-                                if ((buffer = new GALMEDORData((Int32)(lbytes + 1024), GALMEDORData.DataAllocationStyle.Capacity)) != null)
+                                if ((buffer = new GALMEDORData((Int32)(lbytes + TRANSFERWIDTH), GALMEDORData.DataAllocationStyle.Capacity)) != null)
                                 {
                                     UInt32 offset = 0;
                                     while (buffer.Length < lbytes)
@@ -680,11 +678,11 @@ namespace GALMEDOR
                                             return null;
                                         GALMEDORData chunk;
 
-                                        if ((chunk = Read(Math.Min(1024, (lbytes - offset)))) != null)
+                                        if ((chunk = Read(Math.Min(TRANSFERWIDTH, (lbytes - offset)))) != null)
                                         {
                                             buffer.Append(chunk);
                                             progress((UInt32)chunk.Length, number);
-                                            offset += 1024;
+                                            offset += TRANSFERWIDTH;
                                         }
                                         else
                                         {
@@ -695,7 +693,7 @@ namespace GALMEDOR
 
                                     GALMEDORData wave;
 
-                                    if ((wave = GALMEDORDataWave.Wave(buffer, (GALMEDORChannelConfig)config)) != null)
+                                    if ((wave = GALMEDORDataWave.Wave(buffer, GALMEDORChannelConfig.Stereo)) != null)
                                     {
                                         return wave;
                                     }
@@ -773,11 +771,6 @@ namespace GALMEDOR
                 Cancel = true;
             }
 
-            private UInt16 PackWord(UInt16 hi,UInt16 lo)
-            {
-                return (UInt16)((hi << 8) | lo);
-            }
-
             private UInt32 ExportLoop(ExportInfo info,TransferProgress progress)
             {
                 if (info != null && progress != null)
@@ -798,11 +791,6 @@ namespace GALMEDOR
 
                                     if (length > 0)
                                     {
-                                        UInt16 config = (UInt16) 3;
-                                        UInt16 pword = unchecked((UInt16)(PackWord(config, 120)));
-
-                                        pword = unchecked((UInt16)(PackWord(120, config)));
-
                                         ACK1440 ack1 = ControlRequest(EXPORTLOOP, unchecked((UInt16)(info.Destination - 1)), unchecked((UInt16)(info.Occupied ? 1 : 0)));
 
                                         if (ack1 != null && !ISNAK(ack1))
@@ -823,7 +811,7 @@ namespace GALMEDOR
                                                     {
                                                         return 0;
                                                     }
-                                                    GALMEDORData chunk = wave.SubdataWithRange(GALMEDORRange.Range(offset, Math.Min(1024, (length - offset))));
+                                                    GALMEDORData chunk = wave.SubdataWithRange(GALMEDORRange.Range(offset, Math.Min(TRANSFERWIDTH, (length - offset))));
 
                                                     if (chunk != null)
                                                     {
@@ -831,7 +819,7 @@ namespace GALMEDOR
                                                         {
                                                             progress((UInt32)chunk.Length, (Byte)(info.Destination - 1));
                                                             lOffset += (UInt32)chunk.Length;
-                                                            offset += 1024;
+                                                            offset += TRANSFERWIDTH;
                                                         }
                                                         else
                                                         {
@@ -1214,7 +1202,7 @@ namespace GALMEDOR
 
             private ACK1440 ControlRequest(Byte type)
             {
-                return ControlRequest(type,(Byte)42,0x0001,0x0000);
+                return ControlRequest(type,42,0x0001,0x0000);
             }
 
             private ACK1440 ControlRequest(Byte type,UInt16 value,UInt16 index)
@@ -1223,7 +1211,7 @@ namespace GALMEDOR
                 {
                     ACK1440 ack;
 
-                    if ((ack = ControlRequest(type,(Byte)42,value,index)) != null)
+                    if ((ack = ControlRequest(type,42,value,index)) != null)
                         return ack;
                     return null;
                 }
