@@ -12,7 +12,7 @@ using System.Security.Cryptography.X509Certificates;
 namespace GALMEDOR
 {
     /// <summary>
-    /// Warning.xaml 的交互逻辑
+    /// Interaction logic for Warning.xaml
     /// </summary>
     public partial class Warning : UserControl
     {

@@ -43,14 +43,14 @@ namespace GALMEDOR.Misc
                 return null;
             }
 
-            var pathExtension = path.LastPathComponent();
+            var lastPathComponent = path.LastPathComponent();
 
-            if (pathExtension == null)
+            if (lastPathComponent == null)
             {
                 return null;
             }
 
-            return pathExtension;
+            return lastPathComponent;
         }
 
         public static Uri URLByReplacingLastPathComponent(this Uri url, string suffix)

@@ -257,12 +257,12 @@ namespace GALMEDOR
         {
             get
             {
-                Uri import = Exporting;
-                if (import == null)
+                Uri exporting = Exporting;
+                if (exporting == null)
                 {
                     return null;
                 }
-                return Uri.UnescapeDataString(import.LastPathComponent().StringByDeletingPathExtension());
+                return Uri.UnescapeDataString(exporting.LastPathComponent().StringByDeletingPathExtension());
             }
         }
 

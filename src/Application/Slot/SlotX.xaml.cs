@@ -20,7 +20,7 @@ namespace GALMEDOR
 
         protected override void OnRender(DrawingContext context)
         {
-            /* Only render when the visible butter for size & click behavior is exportable */
+            /* Only render when the visible button for size & click behavior is exportable */
             if (Controller == null || Controller.Context != SlotContext.Export)
                 return;
 
